@@ -1,7 +1,6 @@
 using HarmonyLib;
 using System.Collections.Generic;
 using MegaCrit.Sts2.Core.Combat;
-using SelleVia.Websocket;
 
 namespace SelleVia.Patches;
 

@@ -2,7 +2,6 @@ using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;
 using MegaCrit.Sts2.Core.Combat;
-using SelleVia.Websocket;
 
 namespace SelleVia.Patches;
 

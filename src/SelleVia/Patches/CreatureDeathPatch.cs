@@ -3,7 +3,6 @@ using System.Linq;
 using MegaCrit.Sts2.Core.Combat;
 using MegaCrit.Sts2.Core.Entities.Creatures;
 using MegaCrit.Sts2.Core.Hooks;
-using SelleVia.Websocket;
 
 namespace SelleVia.Patches;
 

@@ -15,9 +15,15 @@ namespace SelleVia.Patches;
 [HarmonyPatch]
 static class DamageAmplifyPatch
 {
-    [HarmonyPatch(typeof(VulnerablePower), nameof(VulnerablePower.ModifyDamageMultiplicative))]
-    [HarmonyPatch(typeof(FlankingPower), nameof(FlankingPower.ModifyDamageMultiplicative))]
-    [HarmonyPatch(typeof(KnockdownPower), nameof(KnockdownPower.ModifyDamageMultiplicative))]
+    // Harmony patches only one of several [HarmonyPatch] targets on one method, so the three
+    // powers' methods are given here.
+    static IEnumerable<System.Reflection.MethodBase> TargetMethods() => new[]
+    {
+        AccessTools.Method(typeof(VulnerablePower), nameof(VulnerablePower.ModifyDamageMultiplicative)),
+        AccessTools.Method(typeof(FlankingPower), nameof(FlankingPower.ModifyDamageMultiplicative)),
+        AccessTools.Method(typeof(KnockdownPower), nameof(KnockdownPower.ModifyDamageMultiplicative)),
+    };
+
     [HarmonyPostfix]
     static void Postfix(PowerModel __instance, Creature? target, decimal amount, decimal __result)
     {

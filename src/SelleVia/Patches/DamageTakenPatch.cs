@@ -17,10 +17,10 @@ static class DamageTakenPatch
             // lost.
             if (result.UnblockedDamage <= 0 && result.BlockedDamage <= 0) return;
             int blocked = result.BlockedDamage;
-            int hpBefore = target.CurrentHp;
-            // Adds the unblocked damage back to the HP read here to get the other HP figure; the
-            // log writes this sum as hp_after and the read value as hp_before.
-            int hpAfter = hpBefore + result.UnblockedDamage;
+            // Runs after the hit, so the HP read here is the HP after it; adding the unblocked
+            // damage back gives the HP before it.
+            int hpAfter = target.CurrentHp;
+            int hpBefore = hpAfter + result.UnblockedDamage;
             // Damage without a dealer is attributed to the most recently obtained relic.
             string source = dealer == null
                 ? EventLogger._lastRelicObtained

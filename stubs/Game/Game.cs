@@ -105,7 +105,7 @@ namespace MegaCrit.Sts2.Core.Combat
 		void EndPlayerTurnPhaseOneInternal() { }
 
 		// Every power of the side's creatures hears the side turn end; then Doom at or above its
-		// owner's HP kills it.
+		// owner's HP kills it, and Poison deals its amount with no dealer and goes down by one.
 		public void EndSideTurn(CombatSide side)
 		{
 			var participants = State.Creatures.Where(c => c.Side == side && !c.IsDead).ToList();
@@ -116,6 +116,8 @@ namespace MegaCrit.Sts2.Core.Combat
 			{
 				var doom = creature.Powers.OfType<DoomPower>().FirstOrDefault();
 				if (doom != null && doom.Amount >= creature.CurrentHp) CreatureCmd.Kill(creature);
+				var poison = creature.Powers.OfType<PoisonPower>().FirstOrDefault();
+				if (poison != null && poison.Amount > 0 && !creature.IsDead) { CreatureCmd.Damage(null, creature, poison.Amount); poison.Amount--; }
 			}
 		}
 
@@ -259,9 +261,16 @@ namespace MegaCrit.Sts2.Core.Commands
 		public static void GainBlock(Creature creature, int amount) => creature.Block += amount;
 	}
 
+	public static class RelicCmd
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static void Obtain(RelicModel relic, Player player) { player.Relics.Add(relic); }
+	}
+
 	public static class PowerCmd
 	{
 		// Adds the amount to the target's power of that type, or puts this one on it.
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static PowerModel Apply(PowerModel power, Creature target, int amount, Creature applier)
 		{
 			var existing = target.Powers.FirstOrDefault(p => p.GetType() == power.GetType());

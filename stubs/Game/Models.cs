@@ -165,4 +165,7 @@ namespace MegaCrit.Sts2.Core.Models.Powers
 
 	// At the end of its owner's side turn, kills the owner when the amount reaches its HP.
 	public class DoomPower : PowerModel { public DoomPower() : base("DOOM") { } }
+
+	// At the end of its owner's side turn, deals its amount to the owner, then goes down by one.
+	public class PoisonPower : PowerModel { public PoisonPower() : base("POISON") { } }
 }

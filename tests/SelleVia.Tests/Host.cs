@@ -42,6 +42,7 @@ static class Host
 	public static RunState NewRun(params (int Player, string Id, CardType Type)[] cards)
 	{
 		Load();
+		if (CombatManager.Instance.State != null) CombatManager.Instance.EndCombatInternal();
 		var start = new MapPoint(0, 0, MapPointType.Monster);
 		var run = new RunState("TEST", new ActModel("ACT", new EncounterModel("BOSS", "Boss")), new ActMap(start, new[] { start }));
 		run.Players.Add(new Player(new CharacterModel("IRONCLAD"), "Ana", 1, 80));

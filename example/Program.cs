@@ -1,5 +1,6 @@
 // The example host: loads the mod as the game would, then plays one short two-player run
 // through the game stand-in and prints what the overlay shows and where the log went.
+using System.Diagnostics;
 using System.Reflection;
 using Godot;
 using MegaCrit.Sts2.Core.Combat;
@@ -7,12 +8,16 @@ using MegaCrit.Sts2.Core.Commands;
 using MegaCrit.Sts2.Core.Entities.Cards;
 using MegaCrit.Sts2.Core.Entities.Gold;
 using MegaCrit.Sts2.Core.Entities.Players;
+using MegaCrit.Sts2.Core.Events;
 using MegaCrit.Sts2.Core.Helpers;
 using MegaCrit.Sts2.Core.Map;
 using MegaCrit.Sts2.Core.Modding;
 using MegaCrit.Sts2.Core.Models;
 using MegaCrit.Sts2.Core.Models.Powers;
 using MegaCrit.Sts2.Core.Nodes;
+using MegaCrit.Sts2.Core.Nodes.CommonUi;
+using MegaCrit.Sts2.Core.Nodes.Rooms;
+using MegaCrit.Sts2.Core.Nodes.Screens;
 using MegaCrit.Sts2.Core.Nodes.Screens.CardSelection;
 using MegaCrit.Sts2.Core.Nodes.Screens.Map;
 using MegaCrit.Sts2.Core.Runs;
@@ -94,15 +99,35 @@ CreatureCmd.Damage(ben.Creature, worm, 6, strikeB);
 cm.EndPlayerTurn(ben);
 cm.EndCombatInternal();
 
-// The reward: gold for both, a card for Ana.
+// The reward: gold for both, a card for Ana; then a boss relic, a potion, an event and a rest.
 PlayerCmd.GainGold(25, ana);
 PlayerCmd.GainGold(25, ben);
 var reward = new CardModel("ANGER", CardType.Attack, 0, "Deal 6 damage. Add a copy of this card into your discard pile.") { Owner = ana };
 NCardRewardSelectionScreen.ShowScreen(new[] { new CardCreationResult(reward), new CardCreationResult(new CardModel("CLOTHESLINE", CardType.Attack, 2, "Deal 12 damage. Apply 2 Weak.")) });
 CardPileCmd.Add(reward, PileType.Deck);
-PlayerCmd.LoseGold(40, ben, GoldLossType.Spent);
+var key = new RelicModel("CURSED_KEY", "Gain [gold]1[/gold] energy at the start of each turn.");
+NChooseARelicSelection.ShowScreen(new[] { key });
+RelicCmd.Obtain(key, ana);
+var blood = new PotionModel("BLOOD_POTION", "Heal 20% of your Max HP.");
+PotionCmd.Procure(ben, blood);
+PotionCmd.Use(ben, blood, ben.Creature, heal: 15);
 
-HostLoop.Frames(60);
+new NMapPoint(rest).OnSelected();
+var fish = new EventModel("BIG_FISH", "Big Fish");
+fish.CurrentOptions.Add(new EventOption("Banana", "Heal 1/3 of your Max HP.", "BIG_FISH.BANANA", onChosen: () => PlayerCmd.LoseGold(20, ben, GoldLossType.Spent)));
+fish.SetInitialEventState(false);
+fish.CurrentOptions[0].Chosen();
+var campfire = new NRestSiteRoom();
+campfire.Options.Add(new RestSiteOption("SMITH", "Upgrade a card in your deck."));
+HostLoop.Root.AddChild(campfire);
+CardCmd.Upgrade(strikeA, CardPreviewStyle.None);
+campfire.QueueFree();
+
+// The run ends: the log is uploaded; frames go on until the overlay shows the link (or 10 s).
+RunManager.Instance.OnEnded(true);
+for (var waited = Stopwatch.StartNew(); waited.Elapsed.TotalSeconds < 10 && !HostLoop.Dump(NGame.Instance).Contains("VIEW AT:"); Thread.Sleep(20))
+	HostLoop.Frame();
+HostLoop.Frames(30);
 Console.WriteLine("---- overlay ----");
 Console.Write(HostLoop.Dump(NGame.Instance));
-Console.WriteLine("---- log: " + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SelleVia"));
+Console.WriteLine("---- log: " + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SelleVia", run.Seed + ".jsonl"));

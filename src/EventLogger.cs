@@ -196,6 +196,7 @@ public static class EventLogger
 				: seed;
 			_currentRunPath = Path.Combine(DataDir, $"{safe}.jsonl");
 			EventCount      = 0;
+			_runAbandoned   = false;
 			Directory.CreateDirectory(DataDir);
 			File.WriteAllText(_currentRunPath, "");
 			Godot.GD.Print("[EventLogger] Started new run — " + safe + ".jsonl");

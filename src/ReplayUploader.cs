@@ -6,7 +6,9 @@ using System.Threading.Tasks;
 
 static class ReplayUploader
 {
-    private const string BaseUrl = "https://replays.example";
+    // SELLEVIA_REPLAY_URL points the uploads at another server (the base, without the path).
+    private static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("SELLEVIA_REPLAY_URL") ?? "https://replays.example";
     private static readonly HttpClient _http = new HttpClient();
 
     public static async Task UploadAndNotifyAsync(string runFilePath, string steamId)

@@ -22,6 +22,8 @@ namespace MegaCrit.Sts2.Core.GameActions.Multiplayer
 
 namespace MegaCrit.Sts2.Core.Runs
 {
+	using MegaCrit.Sts2.Core.Commands;
+
 	public interface IRunState
 	{
 		IReadOnlyList<Player> Players { get; }
@@ -49,7 +51,23 @@ namespace MegaCrit.Sts2.Core.Runs
 		public long WinTime { get; set; }
 		public RunState DebugOnlyGetState() => _state;
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SetUpNewRun(RunState state) { _state = state; WinTime = 0; }
+
+		// A saved run continues where it stopped.
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetUpSavedRun(RunState state) { _state = state; WinTime = 0; }
+
+		// Giving up kills every player, then ends the run as a loss.
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Abandon()
+		{
+			foreach (var player in _state.Players) CreatureCmd.Kill(player.Creature);
+			OnEnded(false);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void OnEnded(bool isVictory) { if (isVictory) WinTime = Math.Max(1, WinTime); }
 	}
 }
 

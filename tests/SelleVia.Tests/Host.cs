@@ -1,6 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Godot;
 using MegaCrit.Sts2.Core.Combat;
+using MegaCrit.Sts2.Core.Nodes;
 using MegaCrit.Sts2.Core.Entities.Cards;
 using MegaCrit.Sts2.Core.Entities.Creatures;
 using MegaCrit.Sts2.Core.Entities.Players;
@@ -20,11 +22,52 @@ static class Host
 	public static string InitOutput = "";
 	static bool _loaded;
 
+	// A free port on this machine for the server stand-in, and the URLs pointed at it.
+	public static readonly int Port = FreePort();
+
 	[ModuleInitializer]
 	internal static void SetHome()
 	{
 		Directory.CreateDirectory(Home);
 		Environment.SetEnvironmentVariable("HOME", Home);
+		Environment.SetEnvironmentVariable("SELLEVIA_REPLAY_URL", $"http://127.0.0.1:{Port}");
+		Environment.SetEnvironmentVariable("SELLEVIA_UPDATE_URL", $"http://127.0.0.1:{Port}");
+	}
+
+	static int FreePort()
+	{
+		var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	// The game node, ready, with the overlay built on the frame after.
+	public static NGame Game()
+	{
+		Load();
+		if (NGame.Instance == null) { HostLoop.Root.AddChild(new NGame()); HostLoop.Frame(); }
+		return NGame.Instance;
+	}
+
+	// Enough frames for the overlay's throttled rebuild, then what it shows.
+	public static string Shown(int frames = 16)
+	{
+		HostLoop.Frames(frames);
+		return HostLoop.Dump(Game());
+	}
+
+	public static T Find<T>(Node under, Func<T, bool> match) where T : Node =>
+		under.GetChildren().SelectMany(c => c is T t && match(t) ? new[] { t } : new[] { Find(c, match) }).FirstOrDefault(n => n != null);
+
+	public static Button Button(string text) => Find<Button>(Game(), b => b.Text == text);
+
+	public static bool Until(Func<bool> done, int seconds = 10)
+	{
+		var end = DateTime.UtcNow.AddSeconds(seconds);
+		while (!done() && DateTime.UtcNow < end) Thread.Sleep(20);
+		return done();
 	}
 
 	public static void Load()
@@ -53,8 +96,6 @@ static class Host
 			owner.Deck.Cards.Add(new CardModel(id, type, 1, id + " text") { Owner = owner, Pile = owner.Deck });
 		}
 		RunManager.Instance.SetUpNewRun(run);
-		EventLogger.StartNewRun("TEST");
-		StatsTracker.OnRunStart(run.Players.Select((pl, i) => new StatsTracker.PlayerInfo(i, pl.SteamId.ToString(), pl.Name, pl.Character.Id.Entry)));
 		return run;
 	}
 

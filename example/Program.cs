@@ -78,6 +78,16 @@ CardCmd.Play(strikeA, worm);
 CreatureCmd.Damage(ana.Creature, worm, 6, strikeA);
 cm.EndPlayerTurn(ana);
 cm.StartPlayerTurn(ben, 3);
+
+// A player opens the hands window mid-combat, as a click on HANDS would.
+static Button Find(Node node, string text) => node is Button b && b.Text == text ? b
+	: node.GetChildren().Select(c => Find(c, text)).FirstOrDefault(f => f != null);
+Find(NGame.Instance, "HANDS").EmitSignal(Button.SignalName.Pressed);
+HostLoop.Frames(30);
+Console.WriteLine("---- overlay in combat ----");
+Console.Write(HostLoop.Dump(NGame.Instance));
+Find(NGame.Instance, "HANDS").EmitSignal(Button.SignalName.Pressed);
+
 CardCmd.Play(defendB, null);
 CreatureCmd.GainBlock(ben.Creature, 5);
 CardCmd.Play(zap, null);

@@ -76,9 +76,16 @@ public static class HostLoop
 			if (dimmed) text = "~" + text;
 			if (row != null) row.Add(text); else sb.AppendLine(text);
 		}
-		bool startsRow = row == null && node is HBoxContainer or HFlowContainer;
-		var children = startsRow ? new List<string>() : row;
-		foreach (var child in node.GetChildren()) Walk(child, sb, children, dimmed);
-		if (startsRow && children.Count > 0) sb.AppendLine(string.Join("  ", children));
+		if (node is not (HBoxContainer or HFlowContainer))
+		{
+			foreach (var child in node.GetChildren()) Walk(child, sb, row, dimmed);
+			return;
+		}
+		var items = new List<string>();
+		foreach (var child in node.GetChildren()) Walk(child, sb, items, dimmed);
+		if (items.Count == 0) return;
+		// A row inside a row (pips, orbs) draws its items close together.
+		if (row != null) row.Add(string.Join("", items));
+		else sb.AppendLine(string.Join("  ", items));
 	}
 }

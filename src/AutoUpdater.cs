@@ -12,8 +12,10 @@ using Godot;
 // and stages it so the new DLL is loaded on the next restart.
 internal static class AutoUpdater
 {
-	private const string VersionUrl  = "https://updates.example/api/v1/release/latest";
-	private const string DownloadUrl = "https://updates.example/releases/SelleVia.zip";
+	// SELLEVIA_UPDATE_URL points both at another server (the base, without the path).
+	private static readonly string UpdateBase  = Environment.GetEnvironmentVariable("SELLEVIA_UPDATE_URL") ?? "https://updates.example";
+	private static readonly string VersionUrl  = UpdateBase + "/api/v1/release/latest";
+	private static readonly string DownloadUrl = UpdateBase + "/releases/SelleVia.zip";
 
 	public  static bool  IsUpdateAvailable    { get; private set; } = false;
 	public  static bool  IsDownloading        { get; private set; } = false;

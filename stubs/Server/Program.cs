@@ -1,3 +1,4 @@
+// Stand-in for the replay and update servers (see ReplayServer.cs).
 // dotnet run --project stubs/Server -- [root folder] [port]
 var root = args.Length > 0 ? args[0] : "server-data";
 var port = args.Length > 1 ? int.Parse(args[1]) : 5080;

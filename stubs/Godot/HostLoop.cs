@@ -62,7 +62,7 @@ public static class HostLoop
 	static void Walk(Node node, StringBuilder sb, List<string> row, bool dimmed)
 	{
 		if (!GodotObject.IsInstanceValid(node)) return;
-		if (node is CanvasItem item && (!item.Visible)) return;
+		if (node is CanvasItem item && !item.Visible) return;
 		if (node is CanvasLayer layer && !layer.Visible) return;
 		dimmed |= node is CanvasItem ci && ci.Modulate.A < 1f;
 		string text = node switch

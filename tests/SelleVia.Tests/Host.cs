@@ -59,7 +59,7 @@ static class Host
 	}
 
 	public static T Find<T>(Node under, Func<T, bool> match) where T : Node =>
-		under.GetChildren().SelectMany(c => c is T t && match(t) ? new[] { t } : new[] { Find(c, match) }).FirstOrDefault(n => n != null);
+		under.GetChildren().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(n => n != null);
 
 	public static Button Button(string text) => Find<Button>(Game(), b => b.Text == text);
 

@@ -40,6 +40,7 @@ static class ReplayUploader
             if (response.IsSuccessStatusCode)
             {
                 EventLogger.LastUploadedUrl = url;
+                StatsTracker.Dirty = true;
                 GD.Print($"[ReplayUploader] Uploaded! View your run at: {url}");
             }
             else

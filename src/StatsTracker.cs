@@ -115,6 +115,7 @@ public static class StatsTracker
         HandCards.Clear();
         CurrentEnergy.Clear();
         Dirty = true;
+        HandsDirty = true;
     }
 
     // ── Per-hook writes ────────────────────────────────────────────

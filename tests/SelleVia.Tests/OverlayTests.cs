@@ -133,6 +133,9 @@ public class OverlayTests
 		Assert.Contains("STRIKE text", text);
 		thumb.EmitSignal(Control.SignalName.MouseExited);
 		Assert.DoesNotContain("Cost: 1", Shown());
+		CombatManager.Instance.EndCombatInternal();
+		text = Shown();
+		Assert.Contains("Ana  Ironclad  0 cards", text);
 		Press("HANDS");
 	}
 

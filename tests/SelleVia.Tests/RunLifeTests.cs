@@ -55,11 +55,11 @@ public class RunLifeTests
 		await using var server = ReplayServer.Start(root, Port);
 		Game();
 		NewRun();
+		Shown();
 		RunManager.Instance.OnEnded(true);
 		var link = $"http://127.0.0.1:{Port}/runs/TEST";
 		Assert.True(Until(() => EventLogger.LastUploadedUrl == link));
 		Assert.Equal(File.ReadAllText(EventLogger.CurrentRunPath), File.ReadAllText(Path.Combine(root, "uploads", "1", "TEST.jsonl")));
-		StatsTracker.Dirty = true;
 		Assert.Contains("VIEW AT:  " + link + "  [Copy]", Shown());
 		Button("Copy").EmitSignal(Godot.Button.SignalName.Pressed);
 		Assert.Equal(link, DisplayServer.ClipboardGet());

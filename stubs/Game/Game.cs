@@ -122,14 +122,12 @@ namespace MegaCrit.Sts2.Core.Combat
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		void EndPlayerTurnPhaseOneInternal() { }
 
-		// Every power of the side's creatures hears the side turn end; then Doom at or above its
-		// owner's HP kills it, and Poison deals its amount with no dealer and goes down by one.
+		// The side's creatures hear the side turn end; then Doom at or above its owner's HP kills
+		// it, and Poison deals its amount with no dealer and goes down by one.
 		public void EndSideTurn(CombatSide side)
 		{
 			var participants = State.Creatures.Where(c => c.Side == side && !c.IsDead).ToList();
-			foreach (var creature in participants)
-				foreach (var power in creature.Powers.ToList())
-					power.BeforeSideTurnEnd(State, side, participants);
+			Hook.BeforeSideTurnEnd(State, side, participants);
 			foreach (var creature in participants)
 			{
 				var doom = creature.Powers.OfType<DoomPower>().FirstOrDefault();
@@ -156,11 +154,17 @@ namespace MegaCrit.Sts2.Core.Combat
 
 namespace MegaCrit.Sts2.Core.Hooks
 {
-	// The game's notifications; the static ones are called by the commands at each moment.
-	public class Hook
+	// The game's notifications, called by the commands at each moment.
+	public static class Hook
 	{
+		// Every power of the side's creatures hears the side turn end.
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public virtual void BeforeSideTurnEnd(ICombatState combatState, CombatSide side, IEnumerable<Creature> participants) { }
+		public static void BeforeSideTurnEnd(ICombatState combatState, CombatSide side, IEnumerable<Creature> participants)
+		{
+			foreach (var creature in participants)
+				foreach (var power in creature.Powers.ToList())
+					power.BeforeSideTurnEnd(combatState, side, participants);
+		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void AfterPlayerTurnStart(CombatState combatState, Player player) { }

@@ -6,7 +6,6 @@ using MegaCrit.Sts2.Core.Entities.Cards;
 using MegaCrit.Sts2.Core.Entities.Creatures;
 using MegaCrit.Sts2.Core.Entities.Players;
 using MegaCrit.Sts2.Core.Events;
-using MegaCrit.Sts2.Core.Hooks;
 using MegaCrit.Sts2.Core.Localization;
 
 namespace MegaCrit.Sts2.Core.Localization
@@ -29,10 +28,13 @@ namespace MegaCrit.Sts2.Core.Models
 		public string Entry { get; }
 	}
 
-	public abstract class AbstractModel : Hook
+	public abstract class AbstractModel
 	{
 		protected AbstractModel(string id) { Id = new ModelId(id); }
 		public ModelId Id { get; set; }
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public virtual void BeforeSideTurnEnd(ICombatState combatState, CombatSide side, IEnumerable<Creature> participants) { }
 	}
 
 	public class CharacterModel : AbstractModel { public CharacterModel(string id) : base(id) { } }

@@ -10,7 +10,7 @@ namespace SelleVia.Patches;
 
 // Before a side's turn ends, records the current HP of a living creature on
 // that side whose Doom amount is positive and at least its current HP.
-[HarmonyPatch(typeof(MegaCrit.Sts2.Core.Hooks.Hook), nameof(MegaCrit.Sts2.Core.Hooks.Hook.BeforeSideTurnEnd))]
+[HarmonyPatch(typeof(AbstractModel), nameof(AbstractModel.BeforeSideTurnEnd))]
 static class DoomPatch
 {
     static void Prefix(AbstractModel __instance, ICombatState combatState, CombatSide side, IEnumerable<Creature> participants)

@@ -92,6 +92,8 @@ internal static class AutoUpdater
 		var newDll      = Path.Combine(modDir, "SelleVia.new.dll");
 		var currentDll  = Path.Combine(modDir, "SelleVia.dll");
 		var oldDll      = Path.Combine(modDir, "SelleVia.old.dll");
+		var manifest    = Path.Combine(modDir, "mod_manifest.json");
+		string? oldManifest = null;
 
 		try
 		{
@@ -127,13 +129,18 @@ internal static class AutoUpdater
 
 			// Stage as .new first
 			using (var dest = File.Create(newDll))
-				dllEntry.Open().CopyTo(dest);
+			using (var src = dllEntry.Open())
+				src.CopyTo(dest);
 
-			// Also extract manifest in case version changed
+			// Also extract manifest in case version changed, keeping the old one for a rollback
 			var manifestEntry = zip.GetEntry("SelleVia/mod_manifest.json");
 			if (manifestEntry != null)
-				using (var dest = File.Create(Path.Combine(modDir, "mod_manifest.json")))
-					manifestEntry.Open().CopyTo(dest);
+			{
+				if (File.Exists(manifest)) oldManifest = File.ReadAllText(manifest);
+				using (var dest = File.Create(manifest))
+				using (var src = manifestEntry.Open())
+					src.CopyTo(dest);
+			}
 
 			// Swap: current → .old, new → current
 			if (File.Exists(oldDll)) File.Delete(oldDll);
@@ -146,11 +153,12 @@ internal static class AutoUpdater
 		}
 		catch (Exception ex)
 		{
-			// Rollback: restore current DLL if it was already moved
+			// Rollback: restore current DLL if it was already moved, and its manifest
 			try
 			{
 				if (!File.Exists(currentDll) && File.Exists(oldDll))
 					File.Move(oldDll, currentDll);
+				if (oldManifest != null) File.WriteAllText(manifest, oldManifest);
 				if (File.Exists(newDll)) File.Delete(newDll);
 			}
 			catch { }

@@ -84,6 +84,18 @@ public class AutoUpdaterTests : IAsyncLifetime
 		Assert.Contains("1.0.0", File.ReadAllText(ModFile("mod_manifest.json")));
 	}
 
+	// A swap that fails after the manifest was replaced puts the old manifest back with the old DLL.
+	[Fact]
+	public void Failed_swap_restores_the_manifest()
+	{
+		Directory.CreateDirectory(ModFile("SelleVia.old.dll"));
+		Release("2.0.0");
+		Check();
+		Assert.StartsWith("Update failed", (string)Get("StatusMessage"));
+		Assert.Equal(_oldDll, File.ReadAllBytes(ModFile("SelleVia.dll")));
+		Assert.Contains("1.0.0", File.ReadAllText(ModFile("mod_manifest.json")));
+	}
+
 	[Fact]
 	public void Old_backup_is_removed_at_start()
 	{

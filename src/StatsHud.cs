@@ -769,7 +769,7 @@ public static class StatsHud
         foreach (var (p, val) in StatsTracker.Players.Select(p => (p, data.GetValueOrDefault(p.Index, 0)))
                                                       .OrderByDescending(x => x.Item2))
         {
-            int pct = total > 0 ? (int)(val * 100f / total) : 100;
+            int pct = total > 0 ? (int)(val * 100f / total) : 0;
 
             var row = Row(6);
 

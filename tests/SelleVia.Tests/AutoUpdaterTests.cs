@@ -18,6 +18,9 @@ public class AutoUpdaterTests : IAsyncLifetime
 
 	public Task InitializeAsync()
 	{
+		// Harmony finds a patch method by its module's id, which the copy shares: patching before the
+		// copy loads keeps every patch on the mod itself.
+		Load();
 		File.WriteAllBytes(Path.Combine(_mod, "SelleVia.dll"), _oldDll);
 		File.WriteAllText(Path.Combine(_mod, "mod_manifest.json"), "{\"version\": \"1.0.0\"}");
 		var copy = new AssemblyLoadContext("mod", isCollectible: true).LoadFromAssemblyPath(Path.Combine(_mod, "SelleVia.dll"));
@@ -40,12 +43,13 @@ public class AutoUpdaterTests : IAsyncLifetime
 	void Call(string name) => _updater.GetMethod(name).Invoke(null, null);
 	string ModFile(string name) => Path.Combine(_mod, name);
 
-	// Checks and waits for the check (and any download) to finish.
+	// Checks and waits for the check (and any download) to finish: a newer release ends staged or
+	// failed, the installed one (1.0.0) ends as soon as it is read.
 	void Check()
 	{
 		Call("CheckAsync");
-		Assert.True(Until(() => (string)Get("LatestVersion") != "" && !(bool)Get("IsDownloading")
-			&& ((bool)Get("PendingRestart") || (string)Get("StatusMessage") != "" || !(bool)Get("IsUpdateAvailable"))));
+		Assert.True(Until(() => !(bool)Get("IsDownloading")
+			&& ((bool)Get("PendingRestart") || (string)Get("StatusMessage") != "" || (string)Get("LatestVersion") == "1.0.0")));
 		Thread.Sleep(100);
 	}
 

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Godot;
 
 // In-game auto-updater
 // Checks for newer builds, downloads SelleVia.dll in the background

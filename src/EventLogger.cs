@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using MegaCrit.Sts2.Core.Runs;
-using Godot;
 
 // Run event logger
 // Writes one JSON line per game event to a per-run file in the user profile's SelleVia folder.

@@ -1,5 +1,2 @@
-using MegaCrit.Sts2.Core.Runs;
-using Godot;
-
 // Context available on every log line
 public record GameContext(int Floor, int Act, string Timestamp);

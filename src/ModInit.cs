@@ -1,10 +1,6 @@
 using System;
 using HarmonyLib;
-using Godot;
 using MegaCrit.Sts2.Core.Modding;
-using MegaCrit.Sts2.Core.Models;
-using MegaCrit.Sts2.Core.Nodes.Screens;
-using MegaCrit.Sts2.Core.Nodes.Rooms;
 
 [ModInitializer("Initialize")]
 public static class ModInit

@@ -3,7 +3,6 @@ using MegaCrit.Sts2.Core.Nodes;
 using MegaCrit.Sts2.Core.Runs;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 
 

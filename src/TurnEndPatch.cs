@@ -1,12 +1,7 @@
 using HarmonyLib;
-using MegaCrit.Sts2.Core.Commands;
 using MegaCrit.Sts2.Core.Combat;
-using MegaCrit.Sts2.Core.Entities.Creatures;
 using Godot;
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
 
 /// <summary>
 /// Postfix on the private turn-end method, so the fields read below still hold the values set at

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Godot;
 using MegaCrit.Sts2.Core.Nodes;
 
 namespace SelleVia.Patches;

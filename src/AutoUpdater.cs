@@ -114,7 +114,7 @@ internal static class AutoUpdater
 				ms.Write(buf, 0, read);
 				done += read;
 				if (total > 0)
-					DownloadProgress = (float)done / (float)total;
+					DownloadProgress = (float)done / total;
 			}
 			DownloadProgress = 1f;
 			StatusMessage = "Applying...";

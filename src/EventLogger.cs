@@ -35,7 +35,6 @@ public static class EventLogger
 		if (string.IsNullOrEmpty(_currentRunPath) || !File.Exists(_currentRunPath)) return;
 		try
 		{
-			var ctx = GetContext();
 			// Read steam_id from run_start event data
 			string steamId = "unknown";
 			foreach (var line in File.ReadAllLines(_currentRunPath))

@@ -53,8 +53,8 @@ public static class StatsHud
 
     // Hands window
     static CanvasLayer? _handsCanvas;
-    static PanelContainer? _handsPanel2;
-    static VBoxContainer? _handsContent2;
+    static PanelContainer? _handsPanel;
+    static VBoxContainer? _handsContent;
     static bool _handsVisible = false;
     static bool _handsDragging = false;
     static Vector2 _handsDragStart = Vector2.Zero;
@@ -131,7 +131,7 @@ public static class StatsHud
         _handsToggleBtn = null;
         if (_handsCanvas != null && GodotObject.IsInstanceValid(_handsCanvas))
             _handsCanvas.QueueFree();
-        _handsPanel2 = null; _handsContent2 = null; _handsCanvas = null; _handsVisible = false;
+        _handsPanel = null; _handsContent = null; _handsCanvas = null; _handsVisible = false;
         _filterAllBtn = null; _filterAttackBtn = null; _filterSkillBtn = null; _filterPowerBtn = null; _filterAmpBtn = null;
         _tooltip = null; _tooltipContent = null; _tooltipVisible = false; _tooltipAge = 0.0;
 
@@ -207,16 +207,16 @@ public static class StatsHud
         handle.AddThemeStyleboxOverride("panel", hs);
         outer.AddChild(handle);
 
-        var medals = new HBoxContainer();
-        handle.AddChild(medals);
+        var titleRow = new HBoxContainer();
+        handle.AddChild(titleRow);
 
         _titleLabel = Lbl("⚔  COMBAT STATS", bold, Fsz, GoldColor);
         _titleLabel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        medals.AddChild(_titleLabel);
+        titleRow.AddChild(_titleLabel);
 
         var hint = Lbl("F10", regular, 10, MutedColor);
         hint.VerticalAlignment = VerticalAlignment.Center;
-        medals.AddChild(hint);
+        titleRow.AddChild(hint);
 
         // Tab row: SUMMARY | DETAIL | DEBUG
         BuildTabRow(outer);
@@ -363,9 +363,9 @@ public static class StatsHud
             TrySeedFromRunManager();
         }
 
-        bool _forceRebuild = StatsTracker.Dirty;
+        bool forceRebuild = StatsTracker.Dirty;
         if (StatsTracker.Dirty) { StatsTracker.Dirty = false; }
-        if (_forceRebuild || AutoUpdater.IsDownloading || AutoUpdater.PendingRestart || AutoUpdater.IsUpdateAvailable)
+        if (forceRebuild || AutoUpdater.IsDownloading || AutoUpdater.PendingRestart || AutoUpdater.IsUpdateAvailable)
             Rebuild();
     }
 
@@ -448,10 +448,10 @@ public static class StatsHud
         // Rebuild hands window if anything changed
         if (_handsVisible && StatsTracker.HandsDirty)
         {
-            var sw = System.DateTime.Now.Ticks;
+            var startTicks = System.DateTime.Now.Ticks;
             RebuildHands();
             StatsTracker.HandsDirty = false;
-            var ms = (System.DateTime.Now.Ticks - sw) / 10000.0;
+            var ms = (System.DateTime.Now.Ticks - startTicks) / (double)TimeSpan.TicksPerMillisecond;
             if (ms > 5.0) GD.Print($"[HandsTiming] RebuildHands: {ms:F2}ms");
         }
     }
@@ -560,15 +560,15 @@ public static class StatsHud
     static void BuildDetailPlayerTabs()
     {
         var strip = new PanelContainer();
-        var stS = new StyleBoxFlat
+        var stripStyle = new StyleBoxFlat
         {
             BgColor = new Color(0.07f, 0.07f, 0.16f, 1f),
             BorderColor = HandleBdr
         };
-        stS.SetBorderWidthAll(0);
-        stS.BorderWidthBottom = 1;
-        stS.SetContentMarginAll(0f);
-        strip.AddThemeStyleboxOverride("panel", stS);
+        stripStyle.SetBorderWidthAll(0);
+        stripStyle.BorderWidthBottom = 1;
+        stripStyle.SetContentMarginAll(0f);
+        strip.AddThemeStyleboxOverride("panel", stripStyle);
         _content!.AddChild(strip);
 
         var row = new HBoxContainer();
@@ -893,15 +893,15 @@ public static class StatsHud
     static void BuildTabRow(VBoxContainer outer)
     {
         var strip = new PanelContainer();
-        var stS = new StyleBoxFlat
+        var stripStyle = new StyleBoxFlat
         {
             BgColor = new Color(0.07f, 0.07f, 0.16f, 1f),
             BorderColor = HandleBdr
         };
-        stS.SetBorderWidthAll(0);
-        stS.BorderWidthBottom = 1;
-        stS.SetContentMarginAll(0);
-        strip.AddThemeStyleboxOverride("panel", stS);
+        stripStyle.SetBorderWidthAll(0);
+        stripStyle.BorderWidthBottom = 1;
+        stripStyle.SetContentMarginAll(0);
+        strip.AddThemeStyleboxOverride("panel", stripStyle);
         outer.AddChild(strip);
 
         var row = new HBoxContainer();
@@ -927,8 +927,8 @@ public static class StatsHud
         _handsToggleBtn.Connect(Button.SignalName.Pressed, Callable.From(() =>
         {
             _handsVisible = !_handsVisible;
-            if (_handsPanel2 != null && GodotObject.IsInstanceValid(_handsPanel2))
-                _handsPanel2.Visible = _handsVisible;
+            if (_handsPanel != null && GodotObject.IsInstanceValid(_handsPanel))
+                _handsPanel.Visible = _handsVisible;
             if (_handsToggleBtn != null && GodotObject.IsInstanceValid(_handsToggleBtn))
                 ApplyTabButtonStyle(_handsToggleBtn, _handsVisible);
             if (_handsVisible) RebuildHands();
@@ -993,33 +993,33 @@ public static class StatsHud
     static void BuildHandsWindow()
     {
         _handsCanvas = new CanvasLayer { Layer = 101 };
-        _handsPanel2 = new PanelContainer();
-        _handsPanel2.MouseFilter = Control.MouseFilterEnum.Stop;
-        _handsPanel2.AnchorLeft = 0f; _handsPanel2.AnchorRight = 0f;
-        _handsPanel2.AnchorTop = 0f; _handsPanel2.AnchorBottom = 0f;
-        _handsPanel2.GrowHorizontal = Control.GrowDirection.End;
-        _handsPanel2.GrowVertical = Control.GrowDirection.End;
-        _handsPanel2.CustomMinimumSize = new Vector2(_handsPanelW, 0f);
-        _handsPanel2.Visible = _handsVisible;
-        _handsPanel2.OffsetLeft = 10f;
-        _handsPanel2.OffsetTop  = 230f;
+        _handsPanel = new PanelContainer();
+        _handsPanel.MouseFilter = Control.MouseFilterEnum.Stop;
+        _handsPanel.AnchorLeft = 0f; _handsPanel.AnchorRight = 0f;
+        _handsPanel.AnchorTop = 0f; _handsPanel.AnchorBottom = 0f;
+        _handsPanel.GrowHorizontal = Control.GrowDirection.End;
+        _handsPanel.GrowVertical = Control.GrowDirection.End;
+        _handsPanel.CustomMinimumSize = new Vector2(_handsPanelW, 0f);
+        _handsPanel.Visible = _handsVisible;
+        _handsPanel.OffsetLeft = 10f;
+        _handsPanel.OffsetTop  = 230f;
 
         var panelStyle = new StyleBoxFlat { BgColor = BgColor, BorderColor = BorderCol };
         panelStyle.SetBorderWidthAll(1); panelStyle.SetCornerRadiusAll(8);
         panelStyle.SetContentMarginAll(0);
-        _handsPanel2.AddThemeStyleboxOverride("panel", panelStyle);
-        _handsCanvas.AddChild(_handsPanel2);
+        _handsPanel.AddThemeStyleboxOverride("panel", panelStyle);
+        _handsCanvas.AddChild(_handsPanel);
         NGame.Instance?.AddChild(_handsCanvas);
 
         var outer = new VBoxContainer();
         outer.AddThemeConstantOverride("separation", 0);
-        _handsPanel2.AddChild(outer);
+        _handsPanel.AddChild(outer);
 
         // Title bar — drag handle
         var handle = new PanelContainer();
         handle.MouseFilter = Control.MouseFilterEnum.Stop;
         handle.MouseDefaultCursorShape = Control.CursorShape.Move;
-        handle.Connect(Control.SignalName.GuiInput, Callable.From<InputEvent>(e => OnHandleInput2(e)));
+        handle.Connect(Control.SignalName.GuiInput, Callable.From<InputEvent>(e => OnHandsHandleInput(e)));
         var hs = new StyleBoxFlat { BgColor = HandleBg, BorderColor = HandleBdr };
         hs.SetBorderWidthAll(0); hs.BorderWidthBottom = 1;
         hs.CornerRadiusTopLeft = hs.CornerRadiusTopRight = 8;
@@ -1028,11 +1028,11 @@ public static class StatsHud
         handle.AddThemeStyleboxOverride("panel", hs);
         outer.AddChild(handle);
 
-        var medals = new HBoxContainer();
-        handle.AddChild(medals);
+        var titleRow = new HBoxContainer();
+        handle.AddChild(titleRow);
         var title = Lbl("HANDS", _bold!, Fsz, GoldColor);
         title.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
-        medals.AddChild(title);
+        titleRow.AddChild(title);
 
         // Filter row — directly under title bar
         var filterStrip = new PanelContainer();
@@ -1060,9 +1060,9 @@ public static class StatsHud
         margin.AddThemeConstantOverride("margin_bottom", 10);
         outer.AddChild(margin);
 
-        _handsContent2 = new VBoxContainer();
-        _handsContent2.AddThemeConstantOverride("separation", 3);
-        margin.AddChild(_handsContent2);
+        _handsContent = new VBoxContainer();
+        _handsContent.AddThemeConstantOverride("separation", 3);
+        margin.AddChild(_handsContent);
     }
 
     // ── Filter row helpers ──────────────────────────────────────────
@@ -1148,34 +1148,34 @@ public static class StatsHud
         catch { return false; }
     }
 
-    static void OnHandleInput2(InputEvent e)
+    static void OnHandsHandleInput(InputEvent e)
     {
-        if (_handsPanel2 == null) return;
+        if (_handsPanel == null) return;
         if (e is InputEventMouseButton btn && btn.ButtonIndex == MouseButton.Left)
         {
             _handsDragging = btn.Pressed;
             if (_handsDragging)
-                _handsDragStart = btn.GlobalPosition - new Vector2(_handsPanel2.OffsetLeft, _handsPanel2.OffsetTop);
+                _handsDragStart = btn.GlobalPosition - new Vector2(_handsPanel.OffsetLeft, _handsPanel.OffsetTop);
         }
         else if (e is InputEventMouseMotion motion && _handsDragging)
         {
             var newPos = motion.GlobalPosition - _handsDragStart;
-            _handsPanel2.OffsetLeft = newPos.X;
-            _handsPanel2.OffsetTop  = newPos.Y;
+            _handsPanel.OffsetLeft = newPos.X;
+            _handsPanel.OffsetTop  = newPos.Y;
         }
     }
 
     static void RebuildHands()
     {
-        if (_handsContent2 == null || !GodotObject.IsInstanceValid(_handsContent2)) return;
-        var _hsw = System.DateTime.Now.Ticks;
+        if (_handsContent == null || !GodotObject.IsInstanceValid(_handsContent)) return;
+        var startTicks = System.DateTime.Now.Ticks;
 
-        foreach (Node child in _handsContent2.GetChildren()) child.QueueFree();
+        foreach (Node child in _handsContent.GetChildren()) child.QueueFree();
         ApplyAllFilterButtonStyles();
 
         if (StatsTracker.Players.Count == 0)
         {
-            _handsContent2.AddChild(Lbl("Waiting for run...", _regular!, Fsz, MutedColor));
+            _handsContent.AddChild(Lbl("Waiting for run...", _regular!, Fsz, MutedColor));
             return;
         }
 
@@ -1187,8 +1187,8 @@ public static class StatsHud
         {
             var pInfo = StatsTracker.Players[pi];
             // Copy the list so we can't see partial mid-combat state
-            List<MegaCrit.Sts2.Core.Models.CardModel>? cards = StatsTracker.HandCards.TryGetValue(pInfo.Index, out var _h)
-                ? _h != null ? _h.ToList() : null
+            List<MegaCrit.Sts2.Core.Models.CardModel>? cards = StatsTracker.HandCards.TryGetValue(pInfo.Index, out var hand)
+                ? hand != null ? hand.ToList() : null
                 : null;
             int totalCards = cards?.Count ?? 0;
 
@@ -1253,18 +1253,18 @@ public static class StatsHud
             countLbl.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             header.AddChild(countLbl);
 
-            _handsContent2.AddChild(header);
-            _handsContent2.AddChild(Gap(4));
+            _handsContent.AddChild(header);
+            _handsContent.AddChild(Gap(4));
 
             // ── Card thumbnails — flow layout (wraps to multiple rows) ──
 
             if (cards == null || cards.Count == 0)
             {
-                _handsContent2.AddChild(Lbl("(empty)", _regular!, FszSm, MutedColor));
+                _handsContent.AddChild(Lbl("(empty)", _regular!, FszSm, MutedColor));
             }
             else if (displayCount == 0 && _cardFilter != "ALL")
             {
-                _handsContent2.AddChild(Lbl($"(no {_cardFilter} cards)", _regular!, FszSm, MutedColor));
+                _handsContent.AddChild(Lbl($"(no {_cardFilter} cards)", _regular!, FszSm, MutedColor));
             }
             else
             {
@@ -1279,25 +1279,24 @@ public static class StatsHud
                         cardFlow.AddChild(BuildCardThumbnail(card, isDimmed));
                     }
                 }
-                _handsContent2.AddChild(cardFlow);
+                _handsContent.AddChild(cardFlow);
             }
 
             if (pi < StatsTracker.Players.Count - 1)
             {
-                _handsContent2.AddChild(Gap(8));
+                _handsContent.AddChild(Gap(8));
                 var sep = new HSeparator();
                 var sepStyle = new StyleBoxFlat { BgColor = SepColor };
                 sepStyle.SetContentMarginAll(0);
                 sep.AddThemeStyleboxOverride("separator", sepStyle);
-                _handsContent2.AddChild(sep);
-                _handsContent2.AddChild(Gap(4));
+                _handsContent.AddChild(sep);
+                _handsContent.AddChild(Gap(4));
             }
         }
 
         if (_handsTestEnabled)
         {
-            var _he = System.DateTime.Now.Ticks;
-            var ms = (_he - _hsw) / 10000.0;
+            var ms = (System.DateTime.Now.Ticks - startTicks) / (double)TimeSpan.TicksPerMillisecond;
             _handsTimingLogs.Add(ms);
             if (ms > 5.0)  GD.Print($"[HandsTiming] RebuildHands: {ms:F2}ms");
         }

@@ -33,13 +33,13 @@ static class TurnStartPatch
 
             // Energy falls back to MaxEnergy when no combat state exists, then to 0 when the
             // player is null.
-            var _data = new {
+            var data = new {
                 active_player    = EventLogger._activePlayerIndex,
                 turn_number      = EventLogger._turnCount,
                 energy_available = player?.PlayerCombatState?.Energy ?? player?.MaxEnergy ?? 0,
                 max_energy       = player?.MaxEnergy ?? 0
             };
-            EventLogger.Log("turn_start", _data, ctx);
+            EventLogger.Log("turn_start", data, ctx);
 
             // Stats are updated after the event is logged, so a logging exception skips them for
             // this turn.

@@ -50,8 +50,8 @@ internal static class CreatureDeathPatch
                     int dealerIdx = EventLogger._activePlayerIndex;
                     // The recorded applier, when present, overrides the active player as the
                     // dealer.
-                    if (EventLogger._dotApplierByCreature.TryGetValue(creature, out var approx))
-                        dealerIdx = (int)approx;
+                    if (EventLogger._dotApplierByCreature.TryGetValue(creature, out var dotApplier))
+                        dealerIdx = (int)dotApplier;
                     EventLogger.Log("damage_dealt", new
                     {
                         player_index  = dealerIdx,

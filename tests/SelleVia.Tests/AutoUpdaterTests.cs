@@ -53,7 +53,7 @@ public class AutoUpdaterTests : IAsyncLifetime
 		Thread.Sleep(100);
 	}
 
-	// J17: a newer release is staged as SelleVia.dll, the running one kept as .old, the manifest replaced.
+	// A newer release is staged as SelleVia.dll, the running one kept as .old, the manifest replaced.
 	[Fact]
 	public void Newer_release_is_staged_for_restart()
 	{

@@ -12,7 +12,7 @@ namespace SelleVia.Tests;
 
 public class CombatLogTests
 {
-	// J4: combat_start, turn_start, turn_end and combat_end carry the fight's figures.
+	// combat_start, turn_start, turn_end and combat_end carry the fight's figures.
 	[Fact]
 	public void Combat_and_turns_are_logged()
 	{
@@ -49,7 +49,7 @@ public class CombatLogTests
 		Assert.Empty(Events("combat_end"));
 	}
 
-	// J5: each card move writes its own event, with the play's targets and energy left.
+	// Each card move writes its own event, with the play's targets and energy left.
 	[Fact]
 	public void Card_moves_are_logged()
 	{
@@ -74,7 +74,7 @@ public class CombatLogTests
 		Assert.Equal(1, StatsTracker.CardsExhaustedThisFight[0]);
 	}
 
-	// J6: damage both ways, with the HP before and after a hit and block taken first.
+	// Damage both ways, with the HP before and after a hit and block taken first.
 	[Fact]
 	public void Damage_is_logged_both_ways()
 	{
@@ -147,7 +147,7 @@ public class CombatLogTests
 		Assert.Equal(7, StatsTracker.DealtThisFight[1]);
 	}
 
-	// J7: an enemy killed by a hit, and a player killed with the cause of death.
+	// An enemy killed by a hit, and a player killed with the cause of death.
 	[Fact]
 	public void Deaths_are_logged()
 	{

@@ -16,7 +16,7 @@ namespace SelleVia.Tests;
 
 public class DeckAndScreenTests
 {
-	// J2: saves stay in the plain folder unless a loaded mod changes gameplay.
+	// Saves stay in the plain folder unless a loaded mod changes gameplay.
 	[Fact]
 	public void Saves_leave_the_modded_folder_only_without_gameplay_mods()
 	{
@@ -31,7 +31,7 @@ public class DeckAndScreenTests
 		ModManager.LoadedMods.Clear();
 	}
 
-	// J8: cards obtained, removed, upgraded and enchanted out of combat.
+	// Cards obtained, removed, upgraded and enchanted out of combat.
 	[Fact]
 	public void Deck_changes_are_logged()
 	{
@@ -54,7 +54,7 @@ public class DeckAndScreenTests
 		Assert.Equal("STRIKE", Events("card_removed").Single().GetProperty("card_id").GetString());
 	}
 
-	// J9: every choice screen logs what it offers.
+	// Every choice screen logs what it offers.
 	[Fact]
 	public void Choice_screens_log_their_options()
 	{

@@ -10,7 +10,7 @@ namespace SelleVia.Tests;
 
 public class DotAndRelicTests
 {
-	// J10: a relic takes the source its screen set, once; the next damage with no dealer names it.
+	// A relic takes the source its screen set, once; the next damage with no dealer names it.
 	[Fact]
 	public void Relic_source_is_logged_once_and_names_dealerless_damage()
 	{
@@ -32,7 +32,7 @@ public class DotAndRelicTests
 		Assert.Equal("RUNIC_CUBE", Events("damage_taken").Single().GetProperty("source").GetString());
 	}
 
-	// J6: a poison tick is split over the players by their stacks, the shares summing to the tick.
+	// A poison tick is split over the players by their stacks, the shares summing to the tick.
 	[Fact]
 	public void Poison_tick_is_split_by_stacks()
 	{
@@ -52,7 +52,7 @@ public class DotAndRelicTests
 		Assert.Equal(7, StatsTracker.DealtThisFight.Values.Sum());
 	}
 
-	// J6: a doom detonation logs the HP it took, split over two appliers by their stacks.
+	// A doom detonation logs the HP it took, split over two appliers by their stacks.
 	[Fact]
 	public void Doom_detonation_is_split_by_stacks()
 	{

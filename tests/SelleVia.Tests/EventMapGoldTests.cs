@@ -13,7 +13,7 @@ namespace SelleVia.Tests;
 
 public class EventMapGoldTests
 {
-	// J10: events, their choices, ancients, boss relic screens and campfires.
+	// Events, their choices, ancients, boss relic screens and campfires.
 	[Fact]
 	public void Events_and_rooms_are_logged()
 	{
@@ -53,7 +53,7 @@ public class EventMapGoldTests
 		Assert.Empty(Events("event_shown"));
 	}
 
-	// J11: the whole map, sorted, with what is visited, reachable and marked, then the path taken.
+	// The whole map, sorted, with what is visited, reachable and marked, then the path taken.
 	[Fact]
 	public void Map_route_and_path_are_logged()
 	{
@@ -82,7 +82,7 @@ public class EventMapGoldTests
 		Assert.Equal("Monster", Events("map_path_chosen").Single().GetProperty("point_type").GetString());
 	}
 
-	// J12: potions gained, thrown away and used, and gold both ways.
+	// Potions gained, thrown away and used, and gold both ways.
 	[Fact]
 	public void Potions_and_gold_are_logged()
 	{

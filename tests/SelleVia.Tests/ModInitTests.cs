@@ -6,7 +6,7 @@ namespace SelleVia.Tests;
 
 public class ModInitTests
 {
-	// J1: every patch class in the mod has its target patched, and the load is announced. Types
+	// Every patch class in the mod has its target patched, and the load is announced. Types
 	// are compared by name: Harmony finds a patch method by its module's id, which a copy of the
 	// DLL loaded elsewhere (the updater tests') shares.
 	[Fact]

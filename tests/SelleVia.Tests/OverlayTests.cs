@@ -30,7 +30,7 @@ public class OverlayTests
 		Press("SUMMARY");
 	}
 
-	// J14: summary in and out of combat, detail with player tabs, drag, resize, footer.
+	// Summary in and out of combat, detail with player tabs, drag, resize, footer.
 	[Fact]
 	public void Stats_overlay_shows_the_run_and_moves()
 	{
@@ -100,7 +100,7 @@ public class OverlayTests
 		F10();
 	}
 
-	// J15: each player's hand, energy and orbs; filters dim the rest; the tooltip on hover.
+	// Each player's hand, energy and orbs; filters dim the rest; the tooltip on hover.
 	[Fact]
 	public void Hands_window_shows_and_filters_each_hand()
 	{
@@ -155,7 +155,7 @@ public class OverlayTests
 		Press("HANDS");
 	}
 
-	// J16: START TEST times each hands rebuild until STOP TEST shows the figures.
+	// START TEST times each hands rebuild until STOP TEST shows the figures.
 	[Fact]
 	public void Debug_tab_times_hand_rebuilds()
 	{

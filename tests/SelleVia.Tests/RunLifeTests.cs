@@ -8,7 +8,7 @@ namespace SelleVia.Tests;
 
 public class RunLifeTests
 {
-	// J3: a new run empties <seed>.jsonl and starts it with run_start; a resumed run appends.
+	// A new run empties <seed>.jsonl and starts it with run_start; a resumed run appends.
 	[Fact]
 	public void New_run_starts_its_file_and_resumed_run_appends()
 	{
@@ -34,7 +34,7 @@ public class RunLifeTests
 		Assert.Equal(new[] { "Ana", "Ben" }, StatsTracker.Players.Select(p => p.Name));
 	}
 
-	// J7: the deaths that an abandon brings are not player deaths.
+	// The deaths that an abandon brings are not player deaths.
 	[Fact]
 	public void Abandoned_run_logs_no_player_death()
 	{
@@ -46,7 +46,7 @@ public class RunLifeTests
 		Assert.Single(Events("player_death"));
 	}
 
-	// J13: at run end the log reaches the server with the first player's steam id, and the
+	// At run end the log reaches the server with the first player's steam id, and the
 	// overlay shows the link with a Copy button.
 	[Fact]
 	public async Task Run_end_uploads_the_log_and_shows_the_link()

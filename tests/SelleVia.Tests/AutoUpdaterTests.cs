@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Reflection;
 using System.Runtime.Loader;
 using Xunit;
 using static SelleVia.Tests.Host;
